@@ -112,7 +112,7 @@ public static class VoiceService
     }
 
     /// <summary>ElevenLabs-Kontingent (verbraucht, gesamt) — nur mit gültigem Schlüssel.</summary>
-    public static async Task<(int verbraucht, int gesamt)?> KontingentAsync(string apiKey)
+    public static async Task<(int genutzt, int limit)?> KontingentAsync(string apiKey)
     {
         if (string.IsNullOrWhiteSpace(apiKey)) return null;
         try

@@ -1,6 +1,10 @@
+#if WINDOWS
 using System.Windows;
+#endif
 using Streamlauncher.Services;
+#if WINDOWS
 using Streamlauncher.Modules.Sidekick.Views;
+#endif
 
 namespace Streamlauncher.Modules.Sidekick;
 
@@ -53,12 +57,14 @@ public sealed class SidekickExtension : IHubExtension
         return [];
     }
 
+#if WINDOWS
     public FrameworkElement AnsichtBauen(Action zurueck)
     {
         var view = new SidekickView();
         view.BackClicked += (_, _) => zurueck();
         return view;
     }
+#endif
 
     public string? LokaleAvatarAdresse(string login) => null;
 
