@@ -115,16 +115,18 @@ public sealed class SidekickModule
     private void ChatEmpfangen(TwitchChatMessage nachricht)
     {
         var text = nachricht.Message.Trim();
-        var verlauf = Verlauf();
+        var befehl = Settings.Command.Trim();
+        var istFrage = befehl.Length > 0 && (text.Equals(befehl, StringComparison.OrdinalIgnoreCase)
+                                             || text.StartsWith(befehl + " ", StringComparison.OrdinalIgnoreCase));
+        // Der Verlauf vor dieser Zeile — nur für eine Frage gebraucht.
+        var verlauf = istFrage ? Verlauf() : null;
         lock (_verlauf)
         {
             _verlauf.Enqueue((nachricht.User, text));
             if (_verlauf.Count > VerlaufGrenze) _verlauf.Dequeue();
         }
 
-        var befehl = Settings.Command.Trim();
-        if (befehl.Length > 0 && (text.Equals(befehl, StringComparison.OrdinalIgnoreCase)
-                                  || text.StartsWith(befehl + " ", StringComparison.OrdinalIgnoreCase)))
+        if (istFrage)
             _ = BeantwortenAsync(nachricht.User, text[befehl.Length..].Trim(), verlauf);
         else
             _ = VorlesenAsync(nachricht.User, text);
