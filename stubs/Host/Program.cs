@@ -17,6 +17,13 @@ App.Settings.BotLogin = Option("--bot");
 if (App.Settings.TwitchName.Length > 0) TwitchService.Instance.BroadcasterId = App.Settings.TwitchName;
 TwitchService.Instance.ChatMessageSent += text => Console.WriteLine($"[Chat] {App.Settings.BotLogin}: {text}");
 
+var spiel = new AktuellesSpiel();
+KernDienste.Anmelden<IAktuellesSpiel>(spiel);
+
+var sidekick = new SidekickExtension();
+sidekick.SchalterSetzen(true);
+
+// Erst nach dem Start: ein alter Claude-Schlüssel findet sonst den Platz der Attrappe belegt und geht verloren.
 KiAttrappe? attrappe = null;
 if (args.Contains("--ki-attrappe"))
 {
@@ -27,11 +34,6 @@ if (args.Contains("--ki-attrappe"))
     Console.WriteLine($"KI-Attrappe: {attrappe.Adresse}");
 }
 
-var spiel = new AktuellesSpiel();
-KernDienste.Anmelden<IAktuellesSpiel>(spiel);
-
-var sidekick = new SidekickExtension();
-sidekick.SchalterSetzen(true);
 Console.WriteLine($"{sidekick.Name} · OBS-Quelle {sidekick.ObsQuellen[0].Adresse} · Ports {string.Join(", ", sidekick.Ports)}"
                   + $" · Befehle {string.Join(", ", sidekick.BefehlsWorte())}");
 if (int.TryParse(Option("--regiepult"), out var pultPort))

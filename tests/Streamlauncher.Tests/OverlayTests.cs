@@ -35,6 +35,8 @@ public class OverlayTests
         Assert.Equal(HttpStatusCode.PartialContent, antwort.StatusCode);
         Assert.Equal("bytes 1-2/5", antwort.Content.Headers.ContentRange!.ToString());
         Assert.Equal([11, 12], await antwort.Content.ReadAsByteArrayAsync());
+        teil = new HttpRequestMessage(HttpMethod.Get, ton) { Headers = { Range = new RangeHeaderValue(null, 2) } };
+        Assert.Equal([13, 14], await (await http.SendAsync(teil)).Content.ReadAsByteArrayAsync());   // die letzten zwei
     }
 
     [Fact]

@@ -261,4 +261,16 @@ public class SidekickTests
         File.WriteAllText(Path.Combine(App.DatenOrdner, "sk_config.json"), "{ kaputt");
         Assert.Equal(8784, SidekickSettings.Load().OverlayPort);
     }
+
+    [Fact]
+    public void Start_mit_KI_Attrappe_behaelt_den_alten_Schluessel()
+    {
+        App.DatenOrdner = Directory.CreateTempSubdirectory("sk-test").FullName;
+        File.WriteAllText(Path.Combine(App.DatenOrdner, "sk_config.json"), "{ \"ApiKey\": \"sk-alt\" }");
+        new SidekickModule();
+        KiZugaenge.Werte = new KiWerte();
+        Console.SetIn(new StringReader("/ende"));
+        typeof(KiAttrappe).Assembly.EntryPoint!.Invoke(null, [new[] { "--daten", App.DatenOrdner, "--ki-attrappe" }]);
+        Assert.Contains("sk-alt", File.ReadAllText(KiZugaenge.Pfad));
+    }
 }

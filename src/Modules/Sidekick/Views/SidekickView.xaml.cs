@@ -9,7 +9,7 @@ public partial class SidekickView : UserControl
 {
     public event EventHandler? BackClicked;
 
-    private SidekickSettings S => SidekickModule.Instance?.Settings ?? new();
+    private SidekickSettings S => SidekickModule.Instance?.Settings ?? SidekickSettings.Load();
 
     public SidekickView()
     {
@@ -200,7 +200,7 @@ public partial class SidekickView : UserControl
     /// </summary>
     private void KiZeigen()
     {
-        KiZugang ki = KiZugaenge.Zugang();
+        KiZugang ki = KiZugaenge.Zugang(KiArt.Begleiter);
         string eigenes = (TxtModel.Text ?? "").Trim();
         KiZugang zug = ClaudeService.Zugang(ki, eigenes);
 
@@ -263,7 +263,7 @@ public partial class SidekickView : UserControl
     private void ZaehlerAnzeigen()
     {
         var s = S;
-        TxtHeute.Text = $"Heute schon beantwortet: {s.HeuteFragen}" + (s.MaxFragenProTag > 0 ? $" von {s.MaxFragenProTag}" : "");
+        TxtHeute.Text = $"Heute schon beantwortet: {(s.HeuteDatum == DateTime.Now.ToString("yyyy-MM-dd") ? s.HeuteFragen : 0)}" + (s.MaxFragenProTag > 0 ? $" von {s.MaxFragenProTag}" : "");
 
         string monat = DateTime.Now.ToString("yyyy-MM");
         int verbraucht = s.StimmeMonat == monat ? s.StimmeZeichenMonat : 0;
