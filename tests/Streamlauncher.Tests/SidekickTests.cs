@@ -267,8 +267,8 @@ public class SidekickTests
     {
         App.DatenOrdner = Directory.CreateTempSubdirectory("sk-test").FullName;
         File.WriteAllText(Path.Combine(App.DatenOrdner, "sk_config.json"), "{ \"ApiKey\": \"sk-alt\" }");
-        new SidekickModule();
-        KiZugaenge.Werte = new KiWerte();
+        new SidekickModule();              // frisch aus diesem Ordner, wie ein Hub, der das Modul erst lädt
+        KiZugaenge.Werte = new KiWerte();   // kein ki_anbieter.json
         Console.SetIn(new StringReader("/ende"));
         typeof(KiAttrappe).Assembly.EntryPoint!.Invoke(null, [new[] { "--daten", App.DatenOrdner, "--ki-attrappe" }]);
         Assert.Contains("sk-alt", File.ReadAllText(KiZugaenge.Pfad));

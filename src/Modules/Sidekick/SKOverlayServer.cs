@@ -322,8 +322,8 @@ public class SKOverlayServer
             {
                 if (teile[0].Length > 0) long.TryParse(teile[0], out von);
                 // "bytes=-N" heisst: die letzten N Bytes.
-                else if (long.TryParse(teile[1], out var letzte)) { von = daten.Length - letzte; teile[1] = ""; }
-                if (teile[1].Length > 0) long.TryParse(teile[1], out bis);
+                else if (long.TryParse(teile[1], out var letzte)) von = daten.Length - letzte;
+                if (teile[0].Length > 0 && teile[1].Length > 0) long.TryParse(teile[1], out bis);
             }
             von = Math.Clamp(von, 0, Math.Max(0, daten.Length - 1));
             bis = Math.Clamp(bis, von, daten.Length - 1);
