@@ -77,9 +77,9 @@ public class SKOverlayServer
         if (!IsRunning) return;
         try { _heartbeatTimer?.Dispose(); _heartbeatTimer = null; } catch { }
         try { _cts?.Cancel(); } catch { }
-        SseSchreiber[] wegsparen;
-        lock (_sseLock) { wegsparen = _sseClients.ToArray(); _sseClients.Clear(); }
-        foreach (var c in wegsparen) { try { c.Beenden(); } catch { } }
+        SseSchreiber[] offene;
+        lock (_sseLock) { offene = _sseClients.ToArray(); _sseClients.Clear(); }
+        foreach (var c in offene) { try { c.Beenden(); } catch { } }
         try { _listener?.Stop(); } catch { }
         _audio.Clear();
         while (_audioAlter.TryDequeue(out _)) { }
@@ -216,7 +216,7 @@ public class SKOverlayServer
             {
                 resp.ContentType = "text/event-stream";
                 resp.Headers.Add("Cache-Control", "no-cache");
-                // Niemand liest das Overlay per fetch — CORS-Ballast ist hier ueberfluessige Aufgriffflaeche.
+                // Niemand liest das Overlay per fetch — CORS-Ballast ist hier ueberfluessige Angriffsflaeche.
                 CorsPolicy.Apply(req, resp, erlaubt: false);
 
                 resp.StatusCode = 200;

@@ -33,17 +33,17 @@ public static class AusgabeFilter
         var text = (antwort ?? "").Trim();
 
         // Punkte aus anderen Schriftsystemen werden vor der Prüfung zum üblichen Punkt.
-        var deckt = text
+        var einheitlich = text
             .Replace('。', '.')
             .Replace('．', '.')
             .Replace('﹒', '.')
             .Replace('․', '.');
 
-        if (Schema.IsMatch(deckt)) return (text, "enthält einen Link");
-        if (Dicht.IsMatch(deckt)) return (text, "enthält eine Domain");
-        if (Gespreizt.IsMatch(deckt)) return (text, "enthält eine Domain");
-        if (Satzende.IsMatch(deckt)) return (text, "enthält eine Domain");
-        if (Ausgeschrieben.IsMatch(deckt)) return (text, "enthält eine Domain");
+        if (Schema.IsMatch(einheitlich)) return (text, "enthält einen Link");
+        if (Dicht.IsMatch(einheitlich)) return (text, "enthält eine Domain");
+        if (Gespreizt.IsMatch(einheitlich)) return (text, "enthält eine Domain");
+        if (Satzende.IsMatch(einheitlich)) return (text, "enthält eine Domain");
+        if (Ausgeschrieben.IsMatch(einheitlich)) return (text, "enthält eine Domain");
 
         // Am Anfang Befehlszeichen, Schrägstriche, Leerraum und unsichtbare Zeichen abschälen.
         int n = 0;

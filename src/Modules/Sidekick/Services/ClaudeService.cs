@@ -44,11 +44,11 @@ public static class ClaudeService
         if (!erwartet) return antwort;
         // « [froh] Antwort » — abgetrennt wird nur ein einzelnes Wort aus Buchstaben.
         if (!roh.StartsWith('[')) return antwort;
-        var rest = roh.IndexOf(']');
-        if (rest < 2) return antwort;
-        var wort = roh[1..rest].Trim();
+        var ende = roh.IndexOf(']');
+        if (ende < 2) return antwort;
+        var wort = roh[1..ende].Trim();
         if (wort.Length is < 1 or > 12 || !wort.All(char.IsLetter)) return antwort;
-        var text = roh[(rest + 1)..].TrimStart();
+        var text = roh[(ende + 1)..].TrimStart();
         if (text.Length == 0) return antwort;
         antwort.Text = text;
         var kennung = wort.ToLowerInvariant();
@@ -115,7 +115,7 @@ public static class ClaudeService
         if (!zugang.Bereit)
             return (null, $"{zugang.Anbieter.Name}: {zugang.Fehlt} – unter Einstellungen → KI-Anbieter eintragen.");
 
-        var namenLos = string.IsNullOrWhiteSpace(s.Name) ? "Sidekick" : s.Name.Trim();
+        var eigenerName = string.IsNullOrWhiteSpace(s.Name) ? "Sidekick" : s.Name.Trim();
         var stimmungsRegel = s.StimmungAktiv
             ? "\n\nBeginne jede Antwort mit genau einem Stimmungswort in eckigen Klammern, dann " +
               "ein Leerzeichen, dann die Antwort. Erlaubt sind nur: [lieb] wenn es herzlich, " +
@@ -142,7 +142,7 @@ public static class ClaudeService
         var persoenlichkeit = (s.Persoenlichkeit ?? "")
             .Replace("{streamer}", eigenerKanal.Length > 0 ? eigenerKanal : "diesem Kanal");
 
-        var system = $"Du heisst {namenLos}. Wenn du dich selbst nennst, dann so.\n\n" +
+        var system = $"Du heisst {eigenerName}. Wenn du dich selbst nennst, dann so.\n\n" +
                      persoenlichkeit +
                      spielZusatz +
                      stimmungsRegel +
