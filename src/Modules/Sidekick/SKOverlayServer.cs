@@ -177,7 +177,7 @@ public class SKOverlayServer
 
     // ----- Anfragen -----
 
-    private async Task ServeLoop(System.Threading.CancellationToken ct)
+    private async Task ServeLoop(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested && (_listener?.IsListening ?? false))
         {
@@ -188,7 +188,7 @@ public class SKOverlayServer
         }
     }
 
-    private async Task HandleRequest(HttpListenerContext ctx, System.Threading.CancellationToken ct)
+    private async Task HandleRequest(HttpListenerContext ctx, CancellationToken ct)
     {
         // Das Overlay gehoert der Sitzung, auf der Streamlauncher selbst laeuft — kein anderes
         // Geraet im WLAN darf Lebend melden, Stil wechseln oder Toene abspielen.
@@ -307,7 +307,7 @@ public class SKOverlayServer
 
     /// <summary>Schickt Bytes als Antwort, auch fuer Range-Anfragen (Teilinhalte).</summary>
     private static async Task SchickeBytes(HttpListenerRequest req, HttpListenerResponse resp,
-        byte[] daten, string mime, System.Threading.CancellationToken ct)
+        byte[] daten, string mime, CancellationToken ct)
     {
         resp.ContentType = mime;
         resp.Headers.Add("Accept-Ranges", "bytes");
@@ -351,7 +351,7 @@ public class SKOverlayServer
             using var s = asm.GetManifestResourceStream(res);
             if (s != null)
             {
-                using var reader = new System.IO.StreamReader(s, Encoding.UTF8);
+                using var reader = new StreamReader(s, Encoding.UTF8);
                 return reader.ReadToEnd();
             }
         }

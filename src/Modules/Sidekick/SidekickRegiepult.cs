@@ -40,9 +40,9 @@ public sealed class SidekickRegiepult : IRegiepultTeil
     public static object StatusDaten(SidekickModule sk)
     {
         var s = sk.Settings;
-        var monat = System.DateTime.Now.ToString("yyyy-MM");
+        var monat = DateTime.Now.ToString("yyyy-MM");
         var zMonat = s.StimmeMonat == monat ? s.StimmeZeichenMonat : 0;
-        var heute = System.DateTime.Now.ToString("yyyy-MM-dd");
+        var heute = DateTime.Now.ToString("yyyy-MM-dd");
         var heuteFragen = s.HeuteDatum == heute ? s.HeuteFragen : 0;
         // Instanz-Zustand (Regiepult): bereits hier berechnet, nicht erst im Browser --
         // unvollstaendige Instanzen stehen in der Spiegelung sonst faelschlich auf "bereit".

@@ -55,7 +55,7 @@ public static class ClaudeService
         antwort.Stimmung = Array.IndexOf(Stimmungen, kennung) >= 0 ? kennung : "neutral";
         // Ein unbekanntes Wort fällt auf neutral und wird protokolliert.
         if (antwort.Stimmung == "neutral" && kennung != "neutral")
-            Streamlauncher.Services.FileLog.Write("Sidekick", $"Unbekannte Stimmung \"{wort}\" — als neutral behandelt.");
+            FileLog.Write("Sidekick", $"Unbekannte Stimmung \"{wort}\" — als neutral behandelt.");
         return antwort;
     }
 
@@ -165,8 +165,7 @@ public static class ClaudeService
                 FileLog.Write("Sidekick", $"Antwort fehlgeschlagen: {antwort.Meldung}");
                 return (null, antwort.Meldung);
             }
-            var sauber = antwort.Text.Trim();
-            return (StimmungAbtrennen(sauber, s.StimmungAktiv), "");
+            return (StimmungAbtrennen(antwort.Text.Trim(), s.StimmungAktiv), "");
         }
         catch (OperationCanceledException)
         {

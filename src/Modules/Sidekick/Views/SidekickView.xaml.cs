@@ -296,8 +296,8 @@ public partial class SidekickView : UserControl
         string herkunft = vomNutzer ? "eigener Ordner" : "mitgeliefert";
 
         TxtZustandsInfo.Text = fehlt.Count == 0
-            ? "Alle 8 Ausdrücke gefunden (" + herkunft + ")."
-            : $"{da} von 8 gefunden ({herkunft}). Es fehlen: {string.Join(", ", fehlt)}. "
+            ? $"Alle {SidekickSettings.Zustaende.Length} Ausdrücke gefunden (" + herkunft + ")."
+            : $"{da} von {SidekickSettings.Zustaende.Length} gefunden ({herkunft}). Es fehlen: {string.Join(", ", fehlt)}. "
               + "Fehlende Ausdrücke fallen auf „idle“ zurück.";
     }
 
@@ -429,7 +429,7 @@ public partial class SidekickView : UserControl
         // Port geändert → Server neu aufsetzen.
         SidekickModule.Instance?.EinstellungenUebernommen(alterPort);
 
-        WebseiteUebertragen(still: true);   // Trigger live nachziehen, falls etwas geändert wurde
+        _ = WebseiteUebertragen(still: true);   // Trigger live nachziehen, falls etwas geändert wurde
 
         PwdEleven.Password = "";
         TxtFarbe.Text = s.OverlayFarbe;
@@ -467,8 +467,7 @@ public partial class SidekickView : UserControl
             var bisher = stimmen.FirstOrDefault(x => x.Id == s.VoiceId);
             CmbStimmen.SelectedItem = bisher ?? stimmen[0];
             string kontingent = "";
-            var k = await VoiceService.KontingentAsync(s.ElevenKey);
-            if (k is { } werte && werte.limit > 0)
+            if (await VoiceService.KontingentAsync(s.ElevenKey) is { } werte && werte.limit > 0)
                 kontingent = $"  ·  Konto: {werte.genutzt:N0} von {werte.limit:N0} Zeichen verbraucht.";
             TxtStimmenHinweis.Text = $"{stimmen.Count} Stimmen geladen.{kontingent}";
         }
