@@ -320,10 +320,13 @@ public class SKOverlayServer
             var teile = range[6..].Split('-');
             if (teile.Length == 2)
             {
-                if (teile[0].Length > 0) long.TryParse(teile[0], out von);
+                if (teile[0].Length > 0)
+                {
+                    long.TryParse(teile[0], out von);
+                    if (teile[1].Length > 0) long.TryParse(teile[1], out bis);
+                }
                 // "bytes=-N" heisst: die letzten N Bytes.
                 else if (long.TryParse(teile[1], out var letzte)) von = daten.Length - letzte;
-                if (teile[0].Length > 0 && teile[1].Length > 0) long.TryParse(teile[1], out bis);
             }
             von = Math.Clamp(von, 0, Math.Max(0, daten.Length - 1));
             bis = Math.Clamp(bis, von, daten.Length - 1);
