@@ -566,7 +566,7 @@ public partial class SidekickView : UserControl
                 Title = titel,
                 Cost = Math.Max(1, Zahl(TxtKosten, 500)),
                 IsUserInputRequired = true,
-                Prompt = "Stell deine Frage — " + (TxtName.Text ?? "der Sidekick").Trim() + " antwortet im Stream.",
+                Prompt = "Stell deine Frage — " + (string.IsNullOrWhiteSpace(TxtName.Text) ? "der Sidekick" : TxtName.Text.Trim()) + " antwortet im Stream.",
                 BackgroundColor = Farbe(TxtFarbe.Text, "#57C8F5"),
                 IsEnabled = true
             });
@@ -595,7 +595,7 @@ public partial class SidekickView : UserControl
         var karte = new Newtonsoft.Json.Linq.JObject
         {
             ["an"] = ChkWebseite.IsChecked == true,
-            ["name"] = (TxtName.Text ?? "Sidekick").Trim(),
+            ["name"] = string.IsNullOrWhiteSpace(TxtName.Text) ? "Sidekick" : TxtName.Text.Trim(),
             ["sub"] = "Stell ihm eine Frage — er antwortet live im Stream.",
             ["belohnung"] = (TxtReward.Text ?? "").Trim(),
             ["preis"] = Math.Max(1, Zahl(TxtKosten, 500)).ToString(),
